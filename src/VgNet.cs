@@ -37,12 +37,12 @@ namespace ValheimArmory
         public static readonly Dictionary<string, KeyValuePair<string, bool>> Known =
             new Dictionary<string, KeyValuePair<string, bool>>
             {
-                { "com.modder.dalravik",      new KeyValuePair<string, bool>("DalraVik", true) },
-                { "com.modder.valheimarmory",      new KeyValuePair<string, bool>("Renvitro Armory", true) },
-                { "com.modder.renvitroforge",     new KeyValuePair<string, bool>("Renvitro Forge", true) },
-                { "com.modder.renvitrocombat",    new KeyValuePair<string, bool>("Renvitro Combat", true) },
-                { "com.modder.renvitrosheaths",   new KeyValuePair<string, bool>("Renvitro Sheaths", false) },
-                { "com.modder.renvitrocustomiser",new KeyValuePair<string, bool>("Renvitro Customiser", false) },
+                { "com.melsatix.dalravik",      new KeyValuePair<string, bool>("DalraVik", true) },
+                { "com.melsatix.valheimarmory",      new KeyValuePair<string, bool>("Renvitro Armory", true) },
+                { "com.melsatix.renvitroforge",     new KeyValuePair<string, bool>("Renvitro Forge", true) },
+                { "com.melsatix.renvitrocombat",    new KeyValuePair<string, bool>("Renvitro Combat", true) },
+                { "com.melsatix.renvitrosheaths",   new KeyValuePair<string, bool>("Renvitro Sheaths", false) },
+                { "com.melsatix.renvitrocustomiser",new KeyValuePair<string, bool>("Renvitro Customiser", false) },
             };
 
         /// <summary>
