@@ -134,7 +134,7 @@ namespace UnityEngine
         public Vector3 anchoredPosition3D { get => new Vector3(_ap.x, _ap.y, _lp.z); set { _ap = value; _lp.z = value.z; } }
 
         Rect ParentRect => _parent is RectTransform p ? p.rect : new Rect(0, 0, 0, 0);
-        Vector2 AnchorRef { get { var p = ParentRect; return p.position + Vector2.Scale(Vector2.Lerp(anchorMin, anchorMax, pivot), p.size); } }
+        Vector2 AnchorRef { get { var p = ParentRect; return p.position + Vector2.Scale(new Vector2(Mathf.Lerp(anchorMin.x, anchorMax.x, pivot.x), Mathf.Lerp(anchorMin.y, anchorMax.y, pivot.y)), p.size); } }
         public override Vector3 localPosition
         {
             get { var r = AnchorRef + _ap; return new Vector3(r.x, r.y, _lp.z); }
