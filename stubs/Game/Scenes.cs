@@ -36,16 +36,19 @@ public class SceneLoader : MonoBehaviour
     private GameObject gameLogo;
     private float m_timer;
 
+    // the logo stands in the scene before Start runs, as a serialized field would
+    private void Awake()
+    {
+        if (gameLogo != null) return;
+        var canvas = new GameObject("SplashCanvas", typeof(RectTransform));
+        canvas.transform.SetParent(transform, false);
+        gameLogo = new GameObject("GameLogo", typeof(RectTransform), typeof(UnityEngine.UI.Image));
+        gameLogo.transform.SetParent(canvas.transform, false);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        if (gameLogo == null)
-        {
-            var canvas = new GameObject("SplashCanvas", typeof(RectTransform));
-            canvas.transform.SetParent(transform, false);
-            gameLogo = new GameObject("GameLogo", typeof(RectTransform), typeof(UnityEngine.UI.Image));
-            gameLogo.transform.SetParent(canvas.transform, false);
-        }
         gameLogo.SetActive(true);
         m_timer = 0f;
     }

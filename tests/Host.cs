@@ -1,0 +1,42 @@
+// Test helper: a fresh engine and game folder with the plug-in loaded by the example's loader; disposing destroys it.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ValheimArmory.Tests
+{
+    internal sealed class Host : IDisposable
+    {
+        internal readonly string Folder = Path.Combine(Path.GetTempPath(), "dalravik-" + Guid.NewGuid().ToString("N"));
+        internal readonly List<string> Log = new List<string>();
+        internal GameObject Plugin;
+
+        internal Host(Action<string> beforeLoad = null)
+        {
+            EngineHost.Reset();
+            ZNet.StubSolo();
+            Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
+            beforeLoad?.Invoke(Path.Combine(Folder, "BepInEx", "config"));
+            ManualLogSource.AnyLog += OnLog;
+            Plugin = Loader.Load(Folder);
+        }
+
+        private void OnLog(ManualLogSource s, LogLevel l, string text) => Log.Add(text);
+
+        internal string CfgText => File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", CorePlugin.GUID + ".cfg"));
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(Plugin);
+            EngineHost.RunFrame();
+            ManualLogSource.AnyLog -= OnLog;
+            EngineHost.Reset();
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
