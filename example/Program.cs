@@ -104,6 +104,7 @@ public static class Session
         {
             Program.Say("waiting for the other side (20 s)");
             for (int i = 0; i < 2000; i++) { EngineHost.RunFrame(0.01f); Thread.Sleep(10); }
+            foreach (string guid in VgNet.Known.Keys) Program.Say("VgNet.Allowed(" + guid + ") = " + VgNet.Allowed(guid));
         }
         Frames(10);
     }
