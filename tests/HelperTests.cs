@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using System.IO;
-using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine;
 using Xunit;
@@ -13,8 +11,6 @@ namespace ValheimArmory.Tests
         [Fact]
         public void J2_OlderSettingsFillOnlyTheKeysTheCurrentFileLacks()
         {
-            ((IDictionary)typeof(VgConfig).GetField("Files", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
-            VgConfig.MigratedKeys.Clear();
             string old = null;
             using (var h = new Host(dir =>
             {

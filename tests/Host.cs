@@ -19,6 +19,9 @@ namespace ValheimArmory.Tests
         internal Host(Action<string> beforeLoad = null)
         {
             EngineHost.Reset();
+            // a new process: settings files not yet read
+            ((System.Collections.IDictionary)typeof(VgConfig).GetField("Files", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            VgConfig.MigratedKeys.Clear();
             ZNet.StubSolo();
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             beforeLoad?.Invoke(Path.Combine(Folder, "BepInEx", "config"));
