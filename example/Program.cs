@@ -25,7 +25,10 @@ public static class Program
         else ZNet.StubSolo();
 
         GameObject plugin = Loader.Load(args[0]);
+        RpgTabs.Register("Forge", null, page => Say("tab page built under " + page.transform.parent.name));
         Session.Run(mode != "solo");
+        var tab = InventoryGui.instance.m_crafting.Find("TabRpg_Forge")?.GetComponent<UnityEngine.UI.Button>();
+        Say("InventoryGui tree holds " + (tab != null ? tab.name + " labelled " + tab.GetComponentInChildren<TMPro.TMP_Text>(true).text : "no tab button"));
         Say("quit: destroying the plug-in object");
         UnityEngine.Object.Destroy(plugin);
         EngineHost.RunFrame();
