@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using BepInEx;
 using BepInEx.Bootstrap;
 using TMPro;
@@ -20,8 +21,10 @@ namespace ValheimArmory.Tests
             {
                 GameObject built = null;
                 int builds = 0, leaves = 0, ticks = 0, listSel = 0, listLeft = 0;
+                float speed = 0f;
                 bool afterOn = true;
-                var page = RpgTabs.Register("J4Page", null, p => { built = p; builds++; }, onLeave: () => leaves++, onTick: () => ticks++);
+                var page = RpgTabs.Register("J4Page", null, p => { built = p; builds++; TabUi.NumRow(RpgTabs.BuildScroll(p), "Speed", 1.2f, 0.1f, v => speed = v); },
+                    onLeave: () => leaves++, onTick: () => ticks++);
                 var list = RpgTabs.RegisterList("J4List", null, () => listSel++, () => listLeft++);
                 var after = RpgTabs.RegisterAfterUpgrade("J4After", () => afterOn, null);
                 var ig = new GameObject("InventoryGui", typeof(InventoryGui)).GetComponent<InventoryGui>();
@@ -44,8 +47,14 @@ namespace ValheimArmory.Tests
                 page.Button.onClick.Invoke();
                 Assert.Same(page.Page, built);
                 Assert.True(page.Page.activeSelf && RpgTabs.IsActive(page) && !page.Button.interactable);
+                var field = page.Page.GetComponentInChildren<TMP_InputField>();
+                Assert.Equal("1.2", field.text);
+                field.ActivateInputField(); field.text = "2.5"; field.Submit();
+                Assert.Equal(0f, speed);
                 EngineHost.RunFrame();
-                Assert.Equal(1, ticks);
+                Assert.Equal((2.5f, 1), (speed, ticks));
+                page.Page.GetComponentsInChildren<Button>().Last().onClick.Invoke();
+                Assert.Equal(1.3f, speed);
                 ig.m_tabCraft.onClick.Invoke();
                 Assert.Equal(1, leaves);
                 Assert.False(page.Page.activeSelf || RpgTabs.IsActive(page));
@@ -69,10 +78,10 @@ namespace ValheimArmory.Tests
             }
         }
 
-        private static RectTransform Panel(string name, Vector2 size)
+        private static RectTransform Panel(string name, Vector2 size, float scale = 1f)
         {
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
-            canvas.GetComponent<Canvas>().renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.GetComponent<Canvas>().scaleFactor = scale;
             var rt = (RectTransform)new GameObject(name, typeof(RectTransform), typeof(Image)).transform;
             rt.SetParent(canvas.transform, false);
             rt.sizeDelta = size;
@@ -84,7 +93,7 @@ namespace ValheimArmory.Tests
         {
             using (var h = new Host())
             {
-                var win = Panel("Pack", new Vector2(400f, 300f));
+                var win = Panel("Pack", new Vector2(400f, 300f), 2f);   // 800x600 screen pixels
                 WinPos.AddBar(win, 20f, () => WinPos.Pack.Value, v => WinPos.Pack.Value = v,
                     () => { WinPos.Pack.Value = Vector2.zero; win.anchoredPosition = Vector2.zero; });
                 int resets = 0;
@@ -92,17 +101,17 @@ namespace ValheimArmory.Tests
                 WinPos.Resets.Add(reset);
                 int drags = WinPos.Drags;
 
-                PointerInput.Drag(new Vector2(960f, 680f), new Vector2(1060f, 630f));
-                Assert.Equal(new Vector2(100f, -50f), WinPos.Pack.Value);
+                PointerInput.Drag(new Vector2(960f, 820f), new Vector2(1060f, 770f));
+                Assert.Equal(new Vector2(50f, -25f), WinPos.Pack.Value);
                 Assert.Equal(WinPos.Pack.Value, win.anchoredPosition);
                 Assert.Equal(drags + 1, WinPos.Drags);
-                Assert.Contains("PackWindowOffset = {\"x\":100, \"y\":-50}", h.CfgText);
+                Assert.Contains("PackWindowOffset = {\"x\":50, \"y\":-25}", h.CfgText);
 
-                PointerInput.Drag(new Vector2(1060f, 630f), new Vector2(3000f, 630f));
-                Assert.Equal(new Vector2(1916f - 200f - 960f, -50f), win.anchoredPosition);
+                PointerInput.Drag(new Vector2(1060f, 770f), new Vector2(3000f, 770f));
+                Assert.Equal(new Vector2((1916f - 400f - 960f) / 2f, -25f), win.anchoredPosition);
                 Assert.Equal(win.anchoredPosition, WinPos.Pack.Value);
 
-                PointerInput.Click(new Vector2(1716f, 630f), PointerEventData.InputButton.Right);
+                PointerInput.Click(new Vector2(1516f, 770f), PointerEventData.InputButton.Right);
                 Assert.Equal(Vector2.zero, WinPos.Pack.Value);
                 Assert.Equal(Vector2.zero, win.anchoredPosition);
 
@@ -124,22 +133,18 @@ namespace ValheimArmory.Tests
                 Directory.CreateDirectory(ui);
                 File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CorePlugin).Assembly.Location), "loading", "renvitro_loading_01.png"), Path.Combine(ui, "panel.png"));
                 Chainloader.PluginInfos["com.melsatix.valheimarmory"] = new PluginInfo { Location = Path.Combine(Path.GetDirectoryName(ui), "RenvitroArmory.dll") };
-                NativeStyle.Ready = false; NativeStyle.Font = null;
-                NativeStyle.PanelSprite = NativeStyle.ButtonSprite = null;
-                try
-                {
-                    NativeStyle.Ensure();
-                    Assert.False(NativeStyle.Ready);
-                    ScriptableObject.CreateInstance<TMP_FontAsset>().name = "LiberationSans SDF";
-                    var norse = ScriptableObject.CreateInstance<TMP_FontAsset>();
-                    norse.name = "Norse SDF";
-                    NativeStyle.Ensure();
-                    Assert.Same(norse, NativeStyle.Font);
-                    Assert.Equal(new Vector4(31f, 17f, 31f, 17f), NativeStyle.PanelSprite.border);   // 64x36 picture: border 32 kept under half a side
-                    Assert.Null(NativeStyle.ButtonSprite);
-                    Assert.Contains(h.Log, l => l.Contains("No custom UI art at " + Path.Combine(ui, "button.png")));
-                }
+                NativeStyle.Ready = false; NativeStyle.Font = null;   // picked once per process
+                NativeStyle.Ensure();
+                Assert.False(NativeStyle.Ready);
+                ScriptableObject.CreateInstance<TMP_FontAsset>().name = "LiberationSans SDF";
+                var norse = ScriptableObject.CreateInstance<TMP_FontAsset>();
+                norse.name = "Norse SDF";
+                try { NativeStyle.Ensure(); }
                 finally { Chainloader.PluginInfos.Remove("com.melsatix.valheimarmory"); }
+                Assert.Same(norse, NativeStyle.Font);
+                Assert.Equal(new Vector4(31f, 17f, 31f, 17f), NativeStyle.PanelSprite.border);   // 64x36 picture: border 32 kept under half a side
+                Assert.Null(NativeStyle.ButtonSprite);
+                Assert.Contains(h.Log, l => l.Contains("No custom UI art at " + Path.Combine(ui, "button.png")));
                 var panelSprite = NativeStyle.PanelSprite;
                 NativeStyle.Ensure();
                 Assert.Same(panelSprite, NativeStyle.PanelSprite);
