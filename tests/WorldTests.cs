@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -110,6 +112,75 @@ namespace ValheimArmory.Tests
                 Assert.Equal(skipped, VgAiLod.RunsSkipped);
                 Assert.Equal(20f + Time.time - t0, far[5].GetTimeSinceHurt(), 2);
             }
+        }
+
+        [Fact]
+        public void J10_MarkedCreatureFightsPlayersAndTheTamedAttackerWithItsFieldsRestored()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using (var h = new Host())
+            {
+                ZNet.StubConnect(null, ((IPEndPoint)listener.LocalEndpoint).Port);
+                ObjectDB odb = Session.World();
+                EngineHost.RunFrame();
+                var server = new ZRpc(listener.AcceptSocket());
+                Player player = Session.SpawnPlayer(odb, Vector3.zero, true);
+                new GameObject("MonoUpdaters", typeof(MonoUpdaters));
+                VgAiLod.LoadThreshold.Value = 1;
+                VgCrowd.EscalateSeconds.Value = 60f;                 // level 1: only marked creatures go simple
+                MonsterAI marked = Session.SpawnCreature("Greyling", new Vector3(5f, 0f, 0f));
+                MonsterAI plain = Session.SpawnCreature("Greyling", new Vector3(-5f, 0f, 0f));
+                var eaten = new List<ItemDrop>();
+                Assert.True(VgCrowd.MarkSimple(marked.GetComponent<Character>()));
+                Assert.True(marked.GetComponent<ZNetView>().GetZDO().GetBool(VgCrowd.ZdoKey));
+                Assert.True(Until(() => VgAiLod.Crowd, 0.03f));
+
+                // both badly hurt: the plain one flees, the marked one has no flee threshold while it thinks
+                foreach (MonsterAI m in new[] { marked, plain })
+                {
+                    m.GetComponent<Character>().m_health = 20f;
+                    m.m_fleeIfLowHealth = 0.5f; m.m_afraidOfFire = true; m.m_circleTargetInterval = 2f; m.m_consumeItems = eaten;
+                }
+                int markedHits = marked.m_attacks, plainHits = plain.m_attacks;
+                for (int i = 0; i < 150; i++) EngineHost.RunFrame(0.03f);
+                Assert.True(marked.m_attacks > markedHits);
+                Assert.Equal(plainHits, plain.m_attacks);
+                Assert.True(marked.m_fleeIfLowHealth == 0.5f && marked.m_afraidOfFire && marked.m_circleTargetInterval == 2f && marked.m_consumeItems == eaten);
+
+                // another creature's target is dropped and never picked; a tamed one that hits it is
+                var target = AccessTools.FieldRefAccess<MonsterAI, Character>("m_targetCreature");
+                Character undead = new GameObject("Draugr", typeof(Character)).GetComponent<Character>();
+                undead.m_faction = Character.Faction.Undead;
+                undead.transform.position = marked.transform.position;
+                target(marked) = undead;
+                EngineHost.RunFrame(0.03f);
+                Assert.Null(target(marked));
+                Assert.True(Until(() => target(marked) != null, 0.03f));
+                Assert.Same(player, target(marked));
+                Character pet = new GameObject("Wolf", typeof(Character)).GetComponent<Character>();
+                pet.m_tamed = true;
+                pet.transform.position = marked.transform.position;
+                marked.GetComponent<Character>().Damage(1f, pet);
+                Assert.True(Until(() => target(marked) == pet, 0.03f));
+
+                // not the owner: the mark goes out as RPC VGC_MarkSimple, and the owner's handler from Awake writes it
+                ZNetView view = plain.GetComponent<ZNetView>();
+                view.GetZDO().SetOwner(42L);
+                ZPackage sent = null;
+                server.Register<ZPackage>("RoutedRPC", (r, p) => sent = p);
+                Assert.True(VgCrowd.MarkSimple(plain.GetComponent<Character>()));
+                for (int i = 0; i < 200 && sent == null; i++) { System.Threading.Thread.Sleep(5); server.Update(); }
+                sent.ReadLong(); sent.ReadLong();
+                Assert.Equal(view.GetZDO().m_uid, sent.ReadZDOID());
+                Assert.Equal("VGC_MarkSimple".GetStableHashCode(), sent.ReadInt());
+                Assert.False(view.GetZDO().GetBool(VgCrowd.ZdoKey));
+                view.ClaimOwnership();
+                server.Invoke("RoutedRPC", sent);
+                Assert.True(Until(() => view.GetZDO().GetBool(VgCrowd.ZdoKey)));
+                server.Dispose();
+            }
+            listener.Stop();
         }
     }
 }
