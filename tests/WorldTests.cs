@@ -10,7 +10,7 @@ namespace ValheimArmory.Tests
 {
     public class WorldTests
     {
-        // frames until cond holds (at most 100 s of game time)
+        // frames until cond holds (at most 6000 frames)
         private static bool Until(Func<bool> cond, float dt = 1f / 60f)
         {
             for (int i = 0; i < 6000 && !cond(); i++) EngineHost.RunFrame(dt);
