@@ -107,6 +107,7 @@ public static class Session
             foreach (string guid in VgNet.Known.Keys) Program.Say("VgNet.Allowed(" + guid + ") = " + VgNet.Allowed(guid));
         }
         Frames(10);
+        Program.Say("world save: " + ZDOMan.instance.Save().Count + " chunk files written");
     }
 
     public static void Frames(int n) { for (int i = 0; i < n; i++) EngineHost.RunFrame(); }
@@ -155,6 +156,15 @@ public static class Session
         ZNetScene scene = znet.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(items);
         znet.SetActive(true);
+        // the saved world's extra objects: <game folder>/world-objects.txt, one prefab name a line, each 600 m further east
+        string objects = System.IO.Path.Combine(Paths.GameRootPath, "world-objects.txt");
+        if (System.IO.File.Exists(objects))
+        {
+            string[] names = System.IO.File.ReadAllLines(objects);
+            for (int i = 0; i < names.Length; i++)
+                if (names[i].Trim().Length > 0) ZDOMan.instance.CreateNewZDO(new Vector3(1000f + 600f * i, 0f, 0f), names[i].Trim().GetStableHashCode());
+            Program.Say("world loaded with " + ZDOMan.instance.NrOfObjects() + " saved objects from " + objects + " in " + ZDOMan.instance.Save().Count + " chunk files");
+        }
         return odb;
     }
 
