@@ -54,13 +54,13 @@ namespace ValheimArmory
         {
             Enable    = VgConfig.Bind(cfg, "Loadout", "MultiplayerSync", true,
                 "Show your stowed weapons + item decorations to OTHER players (and see theirs). ALL viewers must have this mod; the server does not. Off = local-only (only you see your own).",
-                "com.melsatix.valheimarmory.cfg");
+                VgConfig.ArmoryCfg);
             FullDist  = VgConfig.Bind(cfg, "Loadout", "SyncFullDistance", 24f,
                 "Within this many metres a remote player's FULL set (weapons + decorations) renders.",
-                "com.melsatix.valheimarmory.cfg");
+                VgConfig.ArmoryCfg);
             FarDist   = VgConfig.Bind(cfg, "Loadout", "SyncWeaponDistance", 48f,
                 "Between FullDistance and this, only the larger stowed WEAPONS render on remote players (decorations are culled for performance). Beyond this nothing renders. (LOD bands.)",
-                "com.melsatix.valheimarmory.cfg");
+                VgConfig.ArmoryCfg);
         }
 
         public static void Tick()

@@ -32,8 +32,8 @@ namespace ValheimArmory
 
         internal static void Bind(ConfigFile cfg)
         {
-            PairCombo = VgConfig.Bind<Vector2>(cfg, "Windows", "PairComboOffset", Vector2.zero, "0.21.3: offset of the Pairs + Combos block (pair controls and the combo editor) from its place under the equipment panel. Drag its top bar in game; right-click the bar to reset.", "com.melsatix.valheimarmory.cfg");
-            Pack = VgConfig.Bind<Vector2>(cfg, "Windows", "PackWindowOffset", Vector2.zero, "0.21.3: offset of the backpack window from its place under the inventory. Drag its top bar in game; right-click the bar to reset.", "com.melsatix.valheimarmory.cfg");
+            PairCombo = VgConfig.Bind<Vector2>(cfg, "Windows", "PairComboOffset", Vector2.zero, "0.21.3: offset of the Pairs + Combos block (pair controls and the combo editor) from its place under the equipment panel. Drag its top bar in game; right-click the bar to reset.", VgConfig.ArmoryCfg);
+            Pack = VgConfig.Bind<Vector2>(cfg, "Windows", "PackWindowOffset", Vector2.zero, "0.21.3: offset of the backpack window from its place under the inventory. Drag its top bar in game; right-click the bar to reset.", VgConfig.ArmoryCfg);
             Reset = cfg.Bind("Windows", "ResetPositions", false, "0.21.3: set true to put every Armory window back in its normal place (switches itself back to false).");
             // Turning the switch on at runtime triggers a reset. A switch left on in the config
             // file resets once at startup through the next line.
