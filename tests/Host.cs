@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using BepInEx.Logging;
 using UnityEngine;
 using Xunit;
@@ -15,6 +17,7 @@ namespace ValheimArmory.Tests
         internal readonly string Folder = Path.Combine(Path.GetTempPath(), "dalravik-" + Guid.NewGuid().ToString("N"));
         internal readonly List<string> Log = new List<string>();
         internal GameObject Plugin;
+        private TcpListener _rawHost;
 
         internal Host(Action<string> beforeLoad = null)
         {
@@ -31,6 +34,16 @@ namespace ValheimArmory.Tests
 
         private void OnLog(ManualLogSource s, LogLevel l, string text) => Log.Add(text);
 
+        // plays the client of a host that is the test itself: a loopback listener, the test's end taken by AcceptRawHost
+        internal void ConnectToRawHost()
+        {
+            _rawHost = new TcpListener(IPAddress.Loopback, 0);
+            _rawHost.Start();
+            ZNet.StubConnect(null, ((IPEndPoint)_rawHost.LocalEndpoint).Port);
+        }
+
+        internal ZRpc AcceptRawHost() => new ZRpc(_rawHost.AcceptSocket());
+
         internal string CfgText => File.ReadAllText(Path.Combine(Folder, "BepInEx", "config", CorePlugin.GUID + ".cfg"));
 
         public void Dispose()
@@ -39,6 +52,7 @@ namespace ValheimArmory.Tests
             EngineHost.RunFrame();
             ManualLogSource.AnyLog -= OnLog;
             EngineHost.Reset();
+            _rawHost?.Stop();
             try { Directory.Delete(Folder, true); } catch (IOException) { }
         }
     }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using Mono.Cecil;
 using UnityEngine;
@@ -47,17 +45,15 @@ namespace ValheimArmory.Tests
         [Fact]
         public void J3_ClientSendsItsListAndTurnsOffAMismatchedGameplayMod()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
             using (var h = new Host())
             {
                 ForgetScan();
                 WriteSuiteDll(Path.Combine(h.Folder, "BepInEx", "plugins", "sub", "RenvitroForge.dll"), "com.melsatix.renvitroforge", "1.1.0");
-                ZNet.StubConnect(null, ((IPEndPoint)listener.LocalEndpoint).Port);
+                h.ConnectToRawHost();
                 ObjectDB odb = Session.World();
                 var hud = new GameObject("Hud", typeof(MessageHud)).GetComponent<MessageHud>();
                 EngineHost.RunFrame();
-                var server = new ZRpc(listener.AcceptSocket());
+                var server = h.AcceptRawHost();
                 Dictionary<string, string> got = null;
                 server.Register<ZPackage>("DalraVik_Hello", (r, p) =>
                 {
@@ -79,23 +75,19 @@ namespace ValheimArmory.Tests
                 Assert.Contains("Renvitro Forge is OFF: yours 1.1.0, server 1.0.0.", Assert.Single(hud.m_messages));
                 server.Dispose();
             }
-            listener.Stop();
         }
 
         [Fact]
         public void J3_HostThatNeverAnswersIsLoggedOnceAfter15Seconds()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
             using (var h = new Host())
             {
-                ZNet.StubConnect(null, ((IPEndPoint)listener.LocalEndpoint).Port);
+                h.ConnectToRawHost();
                 Session.World();
                 for (int i = 0; i < 20; i++) EngineHost.RunFrame(1f);
                 Assert.Single(h.Log, l => l.Contains("sent no Renvitro hello"));
                 Assert.True(VgNet.Allowed(CorePlugin.GUID));
             }
-            listener.Stop();
         }
 
         [Fact]

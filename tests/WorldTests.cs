@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Sockets;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -117,14 +115,12 @@ namespace ValheimArmory.Tests
         [Fact]
         public void J10_MarkedCreatureFightsPlayersAndTheTamedAttackerWithItsFieldsRestored()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
             using (var h = new Host())
             {
-                ZNet.StubConnect(null, ((IPEndPoint)listener.LocalEndpoint).Port);
+                h.ConnectToRawHost();
                 ObjectDB odb = Session.World();
                 EngineHost.RunFrame();
-                var server = new ZRpc(listener.AcceptSocket());
+                var server = h.AcceptRawHost();
                 Player player = Session.SpawnPlayer(odb, Vector3.zero, true);
                 new GameObject("MonoUpdaters", typeof(MonoUpdaters));
                 VgAiLod.LoadThreshold.Value = 1;
@@ -180,7 +176,6 @@ namespace ValheimArmory.Tests
                 Assert.True(Until(() => view.GetZDO().GetBool(VgCrowd.ZdoKey)));
                 server.Dispose();
             }
-            listener.Stop();
         }
     }
 }
