@@ -29,6 +29,9 @@ public static class Program
         Session.Run(mode != "solo");
         var tab = InventoryGui.instance.m_crafting.Find("TabRpg_Forge")?.GetComponent<UnityEngine.UI.Button>();
         Say("InventoryGui tree holds " + (tab != null ? tab.name + " labelled " + tab.GetComponentInChildren<TMPro.TMP_Text>(true).text : "no tab button"));
+        var page = InventoryGui.instance.m_crafting.Find("RpgTabPage_Forge")?.GetComponent<UnityEngine.UI.Image>();
+        Say("Forge tab page panel sprite: " + (page?.sprite != null ? page.sprite.texture.name : "none") + ", NativeStyle.FromKit = " + NativeStyle.FromKit
+            + ", font " + (NativeStyle.Font != null ? NativeStyle.Font.name : "none"));
         Say("quit: destroying the plug-in object");
         UnityEngine.Object.Destroy(plugin);
         EngineHost.RunFrame();
@@ -65,7 +68,8 @@ public static class Session
 
     public static void Run(bool networked)
     {
-        Program.Say("splash: SceneLoader.Start");
+        Program.Say("splash: SceneLoader.Start, the game's font Norse loaded");
+        ScriptableObject.CreateInstance<TMPro.TMP_FontAsset>().name = "Norse";
         var splash = new GameObject("_GameMain", typeof(SceneLoader));
         Frames(1);
         Program.Say("splash object holds: " + string.Join(", ", Array.ConvertAll(splash.GetComponents<MonoBehaviour>(), c => c.GetType().Name)));

@@ -25,6 +25,9 @@ namespace ValheimArmory.Tests
             // a new process: settings files not yet read
             ((System.Collections.IDictionary)typeof(VgConfig).GetField("Files", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
             VgConfig.MigratedKeys.Clear();
+            // and window art and font not yet picked
+            typeof(KitStyle).GetField("_tried", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+            NativeStyle.Ready = NativeStyle.FromKit = false; NativeStyle.Font = null;
             ZNet.StubSolo();
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             beforeLoad?.Invoke(Path.Combine(Folder, "BepInEx", "config"));

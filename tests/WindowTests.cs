@@ -27,8 +27,11 @@ namespace ValheimArmory.Tests
                     onLeave: () => leaves++, onTick: () => ticks++);
                 var list = RpgTabs.RegisterList("J4List", null, () => listSel++, () => listLeft++);
                 var after = RpgTabs.RegisterAfterUpgrade("J4After", () => afterOn, null);
+                ScriptableObject.CreateInstance<TMP_FontAsset>().name = "Norse";   // the game's font
                 var ig = new GameObject("InventoryGui", typeof(InventoryGui)).GetComponent<InventoryGui>();
 
+                var bg = page.Page.GetComponent<Image>();
+                Assert.Equal(("VGKit_kit_panel", Image.Type.Sliced, Color.white), (bg.sprite.texture.name, bg.type, bg.color));
                 var clone = ig.m_crafting.Find("TabRpg_J4Page");
                 Assert.NotNull(clone);
                 Assert.Same(page.Button, clone.GetComponent<Button>());
@@ -47,13 +50,15 @@ namespace ValheimArmory.Tests
                 page.Button.onClick.Invoke();
                 Assert.Same(page.Page, built);
                 Assert.True(page.Page.activeSelf && RpgTabs.IsActive(page) && !page.Button.interactable);
+                var plus = page.Page.GetComponentsInChildren<Button>().Last();
+                Assert.Equal(("VGKit_kit_stepper_plus", ""), (plus.transform.Find("ico").GetComponent<Image>().sprite.texture.name, plus.GetComponentInChildren<TMP_Text>().text));
                 var field = page.Page.GetComponentInChildren<TMP_InputField>();
                 Assert.Equal("1.2", field.text);
                 field.ActivateInputField(); field.text = "2.5"; field.Submit();
                 Assert.Equal(0f, speed);
                 EngineHost.RunFrame();
                 Assert.Equal((2.5f, 1), (speed, ticks));
-                page.Page.GetComponentsInChildren<Button>().Last().onClick.Invoke();
+                plus.onClick.Invoke();
                 Assert.Equal(1.3f, speed);
                 ig.m_tabCraft.onClick.Invoke();
                 Assert.Equal(1, leaves);
@@ -133,15 +138,19 @@ namespace ValheimArmory.Tests
                 Directory.CreateDirectory(ui);
                 File.Copy(Path.Combine(Path.GetDirectoryName(typeof(CorePlugin).Assembly.Location), "loading", "renvitro_loading_01.png"), Path.Combine(ui, "panel.png"));
                 Chainloader.PluginInfos["com.melsatix.valheimarmory"] = new PluginInfo { Location = Path.Combine(Path.GetDirectoryName(ui), "RenvitroArmory.dll") };
-                NativeStyle.Ready = false; NativeStyle.Font = null;   // picked once per process
                 NativeStyle.Ensure();
                 Assert.False(NativeStyle.Ready);
                 ScriptableObject.CreateInstance<TMP_FontAsset>().name = "LiberationSans SDF";
                 var norse = ScriptableObject.CreateInstance<TMP_FontAsset>();
                 norse.name = "Norse SDF";
+                NativeStyle.Ensure();
+                Assert.Same(norse, NativeStyle.Font);
+                Assert.True(NativeStyle.FromKit);
+                Assert.Equal(("VGKit_kit_panel", "VGKit_kit_button"), (NativeStyle.PanelSprite.texture.name, NativeStyle.ButtonSprite.texture.name));
+                // the kit without its panel: the ui folder's art, else plain colours
+                NativeStyle.Ready = NativeStyle.FromKit = false; KitStyle.Panel = null;
                 try { NativeStyle.Ensure(); }
                 finally { Chainloader.PluginInfos.Remove("com.melsatix.valheimarmory"); }
-                Assert.Same(norse, NativeStyle.Font);
                 Assert.Equal(new Vector4(31f, 17f, 31f, 17f), NativeStyle.PanelSprite.border);   // 64x36 picture: border 32 kept under half a side
                 Assert.Null(NativeStyle.ButtonSprite);
                 Assert.Contains(h.Log, l => l.Contains("No custom UI art at " + Path.Combine(ui, "button.png")));
