@@ -27,9 +27,10 @@ public static class Program
         GameObject plugin = Loader.Load(args[0]);
         RpgTabs.Register("Forge", null, page => Say("tab page built under " + page.transform.parent.name));
         Session.Run(mode != "solo");
-        var tab = InventoryGui.instance.m_crafting.Find("TabRpg_Forge")?.GetComponent<UnityEngine.UI.Button>();
+        Transform crafting = InventoryGui.instance.m_crafting;
+        var tab = crafting.Find("TabRpg_Forge")?.GetComponent<UnityEngine.UI.Button>();
         Say("InventoryGui tree holds " + (tab != null ? tab.name + " labelled " + tab.GetComponentInChildren<TMPro.TMP_Text>(true).text : "no tab button"));
-        var page = InventoryGui.instance.m_crafting.Find("RpgTabPage_Forge")?.GetComponent<UnityEngine.UI.Image>();
+        var page = crafting.Find("RpgTabPage_Forge")?.GetComponent<UnityEngine.UI.Image>();
         Say("Forge tab page panel sprite: " + (page?.sprite != null ? page.sprite.texture.name : "none") + ", NativeStyle.FromKit = " + NativeStyle.FromKit
             + ", font " + (NativeStyle.Font != null ? NativeStyle.Font.name : "none"));
         Say("quit: destroying the plug-in object");
@@ -169,7 +170,10 @@ public static class Session
         {
             string[] names = System.IO.File.ReadAllLines(objects);
             for (int i = 0; i < names.Length; i++)
-                if (names[i].Trim().Length > 0) ZDOMan.instance.CreateNewZDO(new Vector3(1000f + 600f * i, 0f, 0f), names[i].Trim().GetStableHashCode());
+            {
+                string name = names[i].Trim();
+                if (name.Length > 0) ZDOMan.instance.CreateNewZDO(new Vector3(1000f + 600f * i, 0f, 0f), name.GetStableHashCode());
+            }
             Program.Say("world loaded with " + ZDOMan.instance.NrOfObjects() + " saved objects from " + objects + " in " + ZDOMan.instance.Save().Count + " chunk files");
         }
         return odb;
