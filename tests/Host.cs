@@ -28,6 +28,9 @@ namespace ValheimArmory.Tests
             // and window art and font not yet picked
             typeof(KitStyle).GetField("_tried", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             NativeStyle.Ready = NativeStyle.FromKit = false; NativeStyle.Font = null;
+            // and the orphan list not yet read
+            HarmonyLib.Traverse.Create(typeof(OrphanList)).Field("_names").SetValue(null);
+            HarmonyLib.Traverse.Create(typeof(VgOrphanCleanup)).Field("_byHash").SetValue(null);
             ZNet.StubSolo();
             Directory.CreateDirectory(Path.Combine(Folder, "BepInEx", "config"));
             beforeLoad?.Invoke(Path.Combine(Folder, "BepInEx", "config"));
