@@ -189,9 +189,9 @@ namespace ValheimArmory
             // Scripts, colliders and rigidbodies are stripped so the clone is a display-only model
             // with no game logic or physics.
             foreach (var mb in clone.GetComponentsInChildren<MonoBehaviour>(true))
-                if (mb != null) Object.Destroy(mb);
-            foreach (var col in clone.GetComponentsInChildren<Collider>(true)) Object.Destroy(col);
-            foreach (var rb in clone.GetComponentsInChildren<Rigidbody>(true)) Object.Destroy(rb);
+                if (mb != null) Object.DestroyImmediate(mb);
+            foreach (var col in clone.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(col);
+            foreach (var rb in clone.GetComponentsInChildren<Rigidbody>(true)) Object.DestroyImmediate(rb);
 
             var attach = clone.transform.Find("attach");
             if (attach != null) attach.gameObject.SetActive(false);

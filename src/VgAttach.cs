@@ -269,9 +269,9 @@ namespace ValheimArmory
                 // Scripts, colliders and rigidbodies are removed so the copy is purely visual,
                 // with no gameplay logic or physics.
                 foreach (MonoBehaviour mb in copy.GetComponentsInChildren<MonoBehaviour>(true))
-                    if (mb != null) UnityEngine.Object.Destroy(mb);
-                foreach (Collider col in copy.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.Destroy(col);
-                foreach (Rigidbody rb in copy.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.Destroy(rb);
+                    if (mb != null) UnityEngine.Object.DestroyImmediate(mb);
+                foreach (Collider col in copy.GetComponentsInChildren<Collider>(true)) UnityEngine.Object.DestroyImmediate(col);
+                foreach (Rigidbody rb in copy.GetComponentsInChildren<Rigidbody>(true)) UnityEngine.Object.DestroyImmediate(rb);
                 // The copy is reset to the parent's origin and orientation; any offset comes only
                 // from the parent.
                 copy.transform.localPosition = Vector3.zero;

@@ -67,10 +67,13 @@ namespace ValheimArmory.Tests
             ObjectDB odb = Session.World();
             AddModel(odb.GetItemPrefab("SwordIron"), new Vector3(0f, 0.4f, 0f), new Vector3(0.6f, 0.8f, 0f));
             AddModel(odb.GetItemPrefab("AxeIron"), Vector3.zero, new Vector3(1f, 0.2f, 0.2f));
+            odb.GetItemPrefab("SwordIron").AddComponent<Wakes>();
+            Wakes.Count = 0;
             ItemPreview.Render();
             Assert.Null(ItemPreview.Cam);
 
             ItemPreview.Sync("SwordIron", new List<VgAttach.ItemDecor> { new VgAttach.ItemDecor { slot = 3, prefab = "AxeIron", pos = new Vector3(0f, 0.1f, 0f) } });
+            Assert.Equal(0, Wakes.Count);                    // the clone's scripts go before it is activated
             Assert.Same(ItemPreview.Texture, ItemPreview.Cam.targetTexture);
             Assert.Equal(360, ItemPreview.Texture.width);
             Near(new Vector3(0f, 21000.1f, 0f), ItemPreview.DecorWorld(3).Value, 0.01f);
@@ -148,12 +151,21 @@ namespace ValheimArmory.Tests
             GameObject axe = odb.GetItemPrefab("AxeIron");
             UnityEngine.Object.DestroyImmediate(axe.transform.Find("attach").GetComponent<MeshRenderer>());
             AddModel(axe, Vector3.zero, new Vector3(1f, 0.1f, 0.05f));
+            axe.AddComponent<Wakes>();
+            Wakes.Count = 0;
             GameObject holder = VgAttach.SpawnAttached(ve, "AxeIron", 0, "LeftHand_Attach", Vector3.zero, Vector3.zero, 1f);
+            Assert.Equal(0, Wakes.Count);
             EngineHost.RunFrame();
             GameObject drop = holder.transform.GetChild(0).gameObject;
             Assert.Equal("AxeIron(Clone)", drop.name);
             Assert.Null(drop.GetComponent<ItemDrop>());
             Near(new Vector3(0.18f, 0.18f, 0.18f), drop.transform.localScale);
+        }
+
+        private sealed class Wakes : MonoBehaviour
+        {
+            internal static int Count;
+            private void Awake() => Count++;
         }
 
         private static void AddModel(GameObject prefab, Vector3 center, Vector3 size)
