@@ -1,7 +1,8 @@
 /*
  * Translates interface text through the game's Localization singleton, found once by reflection
  * and cached. Text is returned unchanged when the type, instance or method can't be found or the
- * call throws. The lookup happens on the first non-empty call and is not retried after it fails.
+ * call throws. The lookup happens on the first non-empty call; while the type is found but its
+ * instance does not exist yet, the instance is looked up again on each later call.
  */
 using System.Reflection;
 
@@ -14,9 +15,10 @@ namespace ValheimArmory
     internal static class Loc
     {
         /// <summary>
-        /// Set before Resolve runs, so a failed lookup is never attempted again.
+        /// Set before Resolve runs, so a missing type is never looked for again.
         /// </summary>
         private static bool _tried;
+        private static System.Type _type;
         private static object _inst;
         private static MethodInfo _m;
 
@@ -24,7 +26,7 @@ namespace ValheimArmory
         {
             // Null or empty text is returned as is and does not trigger the lookup.
             if (string.IsNullOrEmpty(s)) return s;
-            if (!_tried) { _tried = true; Resolve(); }
+            if (!_tried || (_inst == null && _type != null)) { _tried = true; Resolve(); }
             if (_inst != null && _m != null)
             {
                 // Any exception from the game's method is swallowed and the source text is
@@ -39,7 +41,8 @@ namespace ValheimArmory
         {
             try
             {
-                System.Type t = null;
+                System.Type t = _type;
+                if (t == null)
                 foreach (Assembly a in System.AppDomain.CurrentDomain.GetAssemblies())
                 {
                     // The first assembly with a top-level type named Localization wins; assemblies
@@ -48,6 +51,7 @@ namespace ValheimArmory
                     if (t != null) break;
                 }
                 if (t == null) return;
+                _type = t;
                 // A public static instance property is tried first, then a static field named
                 // m_instance.
                 PropertyInfo p = t.GetProperty("instance", BindingFlags.Public | BindingFlags.Static);
