@@ -232,7 +232,7 @@ namespace ValheimArmory
                     highlightedSprite = ButtonHover,
                     pressedSprite = ButtonPressed,
                     selectedSprite = Button,
-                    disabledSprite = Button,
+                    disabledSprite = ButtonDisabled ?? Button,
                 };
             }
             // Min and preferred sizes let a layout group that controls child size keep the button
@@ -259,9 +259,9 @@ namespace ValheimArmory
             if (b == null) return;
             b.interactable = on;
             Image im = b.targetGraphic as Image;
-            // White shows the sprite unchanged, while the grey multiplier darkens it. The label
-            // switches between Text and Grey to match.
-            if (im != null) im.color = on ? Color.white : new Color(0.55f, 0.55f, 0.55f, 1f);
+            // White shows the sprite unchanged, while the grey multiplier darkens it; a flat
+            // fallback keeps its own colour. The label switches between Text and Grey to match.
+            if (im != null && im.sprite != null) im.color = on ? Color.white : new Color(0.55f, 0.55f, 0.55f, 1f);
             // includeInactive is true, so the label is found even when it is inactive.
             TMP_Text t = b.GetComponentInChildren<TMP_Text>(true);
             if (t != null) t.color = on ? Text : Grey;
