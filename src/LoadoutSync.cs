@@ -214,8 +214,9 @@ namespace ValheimArmory
 
         private static void ClearRemotes()
         {
-            // With no remotes tracked, only the published-string memory is reset.
-            if (_remotes.Count == 0) { _lastPublished = ""; return; }
+            // With no remotes tracked, only the published-string memory is reset, so the stowed
+            // set is republished when sync is re-enabled.
+            if (_remotes.Count == 0) { _lastPublished = "\0"; return; }
             foreach (KeyValuePair<Player, Remote> kv in _remotes) Destroy(kv.Value);
             _remotes.Clear();
             _lastPublished = "\0";                                   // force republish when re-enabled
