@@ -152,7 +152,7 @@ namespace ValheimArmory
                 }
                 else
                 {
-                    v.InvokeRPC(ZNetView.Everybody, _Rpc);
+                    v.InvokeRPC(ZNetView.Everybody, _Rpc, huntPlayer);
                 }
                 // Evicting the cache entry makes the next Get re-read the flag. On a non-owner the
                 // flag arrives through ZDO sync, so that read can still be false until a later
@@ -375,14 +375,15 @@ namespace ValheimArmory
             {
                 ZNetView v = ViewRef(ai);
                 if (v == null || !v.IsValid()) return;
-                // The closure captures v and ai. The sender id is ignored.
-                v.Register(_Rpc, (long sender) =>
+                // The closure captures v and ai. The sender id is ignored; hunt carries the
+                // caller's huntPlayer.
+                v.Register(_Rpc, (long sender, bool hunt) =>
                 {
                     try
                     {
                         // Only the owner writes the flag. Every receiver evicts its cache so the
                         // mark is picked up on its next Get.
-                        if (v.IsValid() && v.IsOwner()) v.GetZDO().Set(ZdoKey, true);
+                        if (v.IsValid() && v.IsOwner()) { v.GetZDO().Set(ZdoKey, true); if (hunt) ai.SetHuntPlayer(true); }
                         Cache.Remove(ai);
                     }
                     catch { }
