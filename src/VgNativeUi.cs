@@ -138,8 +138,9 @@ namespace ValheimArmory
         public void OnDrag(UnityEngine.EventSystems.PointerEventData e)
         {
             if (_rt == null) return;
-            // Adds the pointer's movement for this drag event to the panel's anchored position.
-            _rt.anchoredPosition += e.delta;
+            // Adds the pointer's movement for this drag event, turned into canvas units, to the
+            // panel's anchored position.
+            _rt.anchoredPosition += WinPos.ScreenToLocal(_rt, e.pressEventCamera, e.delta);
             WinPos.Clamp(_rt);
             OnMoved?.Invoke(_rt.anchoredPosition);
         }
