@@ -105,6 +105,9 @@ namespace ValheimArmory
                     if (path == null)
                         continue;
 
+                    // The file is read before the texture exists, so a read that throws leaves
+                    // nothing behind.
+                    byte[] data = File.ReadAllBytes(path);
                     // DontUnloadUnusedAsset keeps Unity's unused-asset cleanup from freeing the
                     // texture between scenes, so only Release destroys it.
                     Texture2D t = new Texture2D(2, 2, TextureFormat.RGB24, false);
@@ -113,7 +116,7 @@ namespace ValheimArmory
                     // A file that fails to load is destroyed and skipped, and the loop moves to
                     // the next number. In single mode this is how the other picture becomes the
                     // fallback.
-                    if (!VgUtil.LoadPng(t, File.ReadAllBytes(path))) { UnityEngine.Object.Destroy(t); continue; }
+                    if (!VgUtil.LoadPng(t, data)) { UnityEngine.Object.Destroy(t); continue; }
                     _tex.Add(t);
 
                     // single mode only wants one, but falls back to the other file if the one named is missing
