@@ -399,11 +399,10 @@ namespace ValheimArmory
 
                 // Each click listener selects the tab it was built for, so Select alone decides
                 // what a click does.
-                var captured = t;
                 // Fresh empty event + API listener so a CLONED Upgrade tab (which carries
                 // its stock button handler) cannot also fire for these clicks.
                 t.Button.onClick = new Button.ButtonClickedEvent();
-                t.Button.onClick.AddListener(() => Select(captured));
+                t.Button.onClick.AddListener(() => Select(t));
 
                 // Right-panel page (classic toggle-overlay design).
                 if (t.Page != null) UnityEngine.Object.Destroy(t.Page);
@@ -486,7 +485,7 @@ namespace ValheimArmory
             bool crOn = cr != null && cr.gameObject.activeSelf;
             // Craft leads when it is shown; otherwise measuring starts from Upgrade, active or
             // not.
-            var lead = crOn ? cr : (upOn ? up : up);   // Upgrade can't pack left of Craft
+            var lead = crOn ? cr : up;                 // Upgrade can't pack left of Craft
             if (lead == null) return;                  // UI variant without either tab
             var leadRT = (RectTransform)lead.transform;
             // Each tab takes the lead button's width plus 6 px: a lead 100 wide gives a step of

@@ -265,7 +265,7 @@ namespace ValheimArmory
         public static Image Icon(GameObject parent, string name, float size, Color? tint = null)
         {
             // The kit's named lookup is tried first. KitSprite covers only the fixed kit_ names.
-            var sp = KitStyle.Icon(name) ?? TabUi.KitSprite(name);
+            var sp = KitStyle.Icon(name) ?? KitSprite(name);
             if (sp == null || parent == null) return null;
             var go = new GameObject("ico_" + name, typeof(RectTransform), typeof(Image));
             go.transform.SetParent(parent.transform, false);
@@ -284,7 +284,7 @@ namespace ValheimArmory
         public static TextMeshProUGUI WithIcon(TextMeshProUGUI label, string name, bool iconOnly = false)
         {
             if (label == null) return label;
-            var sp = KitStyle.Icon(name) ?? TabUi.KitSprite(name);
+            var sp = KitStyle.Icon(name) ?? KitSprite(name);
             if (sp == null) return label;
             // The icon becomes a sibling of the label inside the button, not a child of the text.
             // Being added later, it draws above the label.

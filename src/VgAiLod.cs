@@ -361,7 +361,7 @@ namespace ValheimArmory
                 if (ai.IsAlerted() || ai.HuntPlayer() || ai.IsAggravated() || ai.IsCharging()) return 1;
                 if (ai.GetTargetCreature() != null) return 1;                 // fighting anything
                 if (ai is MonsterAI mon && (mon.GetStaticTarget() != null || mon.GetFollowTarget() != null)) return 1;
-                if (ai is AnimalAI && AnimalTargetRef(ai as AnimalAI) != null) return 1;
+                if (ai is AnimalAI animal && AnimalTargetRef(animal) != null) return 1;
                 if (HurtRef(ai) < 10f) return 1;                              // took a hit in the last 10 s
                 if (me.InAttack() || me.IsStaggering()) return 1;
                 // Distance to the nearest player, squared (cheap, a few players at most).

@@ -96,7 +96,7 @@ namespace ValheimArmory
                 foreach (object o in list)
                 {
                     var go = o as GameObject;
-                    if (go != null && go != null) return go.transform;
+                    if (go != null) return go.transform;
                 }
             return null;
         }

@@ -207,7 +207,7 @@ namespace ValheimArmory
                 return null;
 
             GameObject go = new GameObject("VGC_LoadingArt",
-                typeof(UnityEngine.RectTransform)); go.transform.SetParent(parent, false);
+                typeof(RectTransform)); go.transform.SetParent(parent, false);
             // A negative sibling index puts the overlay first, behind the parent's other children.
             // The world-load hook passes an index just above the game's loading image instead.
             if (sibling >= 0) go.transform.SetSiblingIndex(sibling); else go.transform.SetAsFirstSibling();
@@ -222,7 +222,7 @@ namespace ValheimArmory
             RawImage Img(string n)                  // RawImage takes the texture directly, no sprite needed
             {
                 GameObject g = new GameObject(n,
-                    typeof(UnityEngine.RectTransform)); g.transform.SetParent(go.transform, false);
+                    typeof(RectTransform)); g.transform.SetParent(go.transform, false);
                 RectTransform r = (RectTransform)g.transform; r.anchorMin = Vector2.zero;
                 r.anchorMax = Vector2.one; r.offsetMin = r.offsetMax = Vector2.zero;
                 RawImage img = g.AddComponent<RawImage>();
