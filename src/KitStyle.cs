@@ -276,20 +276,20 @@ namespace ValheimArmory
         {
             Ensure();
             RectTransform row = Rect("check", parent);
-            HorizontalLayoutGroup row_hl = row.gameObject.AddComponent<HorizontalLayoutGroup>();
-            row_hl.spacing = 6f;
-            row_hl.childAlignment = TextAnchor.MiddleLeft;
-            row_hl.childControlWidth = true;
-            row_hl.childControlHeight = true;
-            row_hl.childForceExpandWidth = false;
-            row_hl.childForceExpandHeight = false;
+            HorizontalLayoutGroup hl = row.gameObject.AddComponent<HorizontalLayoutGroup>();
+            hl.spacing = 6f;
+            hl.childAlignment = TextAnchor.MiddleLeft;
+            hl.childControlWidth = true;
+            hl.childControlHeight = true;
+            hl.childForceExpandWidth = false;
+            hl.childForceExpandHeight = false;
             RectTransform box = Rect("box", row);
             // The box shows CheckOff. The child tick shows CheckOn, or Bronze as fallback, and the
             // Toggle shows or hides it through its graphic field.
             Image img = Img(box.gameObject, CheckOff, new Color(0.2f, 0.15f, 0.1f, 1f));
-            LayoutElement box_le = box.gameObject.AddComponent<LayoutElement>();
-            box_le.preferredWidth = 22f; box_le.preferredHeight = 22f;
-            box_le.minWidth = 22f; box_le.minHeight = 22f;
+            LayoutElement le = box.gameObject.AddComponent<LayoutElement>();
+            le.preferredWidth = 22f; le.preferredHeight = 22f;
+            le.minWidth = 22f; le.minHeight = 22f;
             RectTransform mark = Rect("mark", box);
             Fill(mark, 0, 0, 0, 0);
             Image tick = Img(mark.gameObject, CheckOn, Bronze);

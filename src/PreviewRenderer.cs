@@ -356,9 +356,8 @@ namespace ValheimArmory
                 var r = all[i];
                 // Skips destroyed, disabled and inactive renderers.
                 if (r == null || !r.enabled || !r.gameObject.activeInHierarchy) continue;
-                System.Type t = r.GetType();
                 // Particle renderers are matched by type name, not by type.
-                if (t.Name == "ParticleSystemRenderer") continue;
+                if (r.GetType().Name == "ParticleSystemRenderer") continue;
                 _rends.Add(r);
             }
         }
@@ -367,16 +366,16 @@ namespace ValheimArmory
         {
             // Tracks whether any bounds have been taken; the first renderer's bounds seed the
             // union so a default Bounds at the origin is never included.
-            bool first = false;
+            bool any = false;
             Bounds whole = default(Bounds);
             for (int i = 0; i < _rends.Count; i++)
             {
                 Bounds b = _rends[i].bounds;
-                if (!first) { whole = b; first = true; }
+                if (!any) { whole = b; any = true; }
                 else whole.Encapsulate(b);
             }
             // With no renderers, the previous centre and radius are kept.
-            if (first)
+            if (any)
             {
                 _center = whole.center;
                 // Radius for zoom uses the bounding-box extent so big armour +

@@ -27,7 +27,7 @@ namespace ValheimArmory
         /// RPC name registered on every BaseAI by RegisterRpc and sent by MarkSimple when the
         /// caller does not own the creature.
         /// </summary>
-        private const string _Rpc     = "VGC_MarkSimple";
+        private const string Rpc      = "VGC_MarkSimple";
 
         /// <summary>
         /// Cached per-creature state. Get refreshes Simple and Hostile every 2 seconds, and Active
@@ -147,12 +147,12 @@ namespace ValheimArmory
                 {
                     // Written on the owner only: ZDO objects are owner-
                     // authoritative.
-                    v.GetZDO().Set(VgCrowd.ZdoKey, true);
+                    v.GetZDO().Set(ZdoKey, true);
                     if (huntPlayer) ai.SetHuntPlayer(true);
                 }
                 else
                 {
-                    v.InvokeRPC(ZNetView.Everybody, _Rpc, huntPlayer);
+                    v.InvokeRPC(ZNetView.Everybody, Rpc, huntPlayer);
                 }
                 // Evicting the cache entry makes the next Get re-read the flag. On a non-owner the
                 // flag arrives through ZDO sync, so that read can still be false until a later
@@ -377,7 +377,7 @@ namespace ValheimArmory
                 if (v == null || !v.IsValid()) return;
                 // The closure captures v and ai. The sender id is ignored; hunt carries the
                 // caller's huntPlayer.
-                v.Register(_Rpc, (long sender, bool hunt) =>
+                v.Register(Rpc, (long sender, bool hunt) =>
                 {
                     try
                     {
@@ -433,7 +433,7 @@ namespace ValheimArmory
         {
             FindEnemyRuns++;
             Info info = Get(ai);
-            Character ai_me = CharRef(ai);
+            Character me = CharRef(ai);
             Character best = null;
             float bestDist = 99999f;
             List<Player> players = Player.GetAllPlayers();
@@ -447,7 +447,7 @@ namespace ValheimArmory
                 if (c == null) continue;
                 // Each candidate still passes the vanilla enemy, death, cinematic, skip-target,
                 // sleep and sensing checks.
-                if (!BaseAI.IsEnemy(ai_me, c)) continue;
+                if (!BaseAI.IsEnemy(me, c)) continue;
                 if (c.IsDead()) continue;
                 if (c == Player.m_localPlayer && CinematicsManager.IsPlaying()) continue;
                 if (c.m_aiSkipTarget) continue;
@@ -455,8 +455,7 @@ namespace ValheimArmory
                 if (baseAI != null && baseAI.IsSleeping()) continue;
                 // IsPlayerHidden deliberately not checked.
                 if (!ai.CanSenseTarget(c)) continue;
-                float d = Vector3.Distance(c.transform.position,
-                                           ((Component)ai).transform.position);
+                float d = Vector3.Distance(c.transform.position, ai.transform.position);
                 // The best == null test accepts the first candidate even at 99999 m or more.
                 if (d < bestDist || best == null)
                 {
@@ -468,8 +467,8 @@ namespace ValheimArmory
             // player is flying in debug mode or is a ghost.
             if (best == null && ai.HuntPlayer())
             {
-                Player closestPlayer = Player.GetClosestPlayer(((Component)ai).transform.position, 200f);
-                if ((bool)closestPlayer && (closestPlayer.InDebugFlyMode() || closestPlayer.InGhostMode()))
+                Player closestPlayer = Player.GetClosestPlayer(ai.transform.position, 200f);
+                if (closestPlayer && (closestPlayer.InDebugFlyMode() || closestPlayer.InGhostMode()))
                     return null;
                 return closestPlayer;
             }
