@@ -13,7 +13,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ValheimArmory;
 
 namespace ValheimArmory
 {
@@ -75,7 +74,7 @@ namespace ValheimArmory
             // splash loader is ignored.
             try { if (VgLoadingScreen.On) VgLoadingScreen.HookSplash(UnityEngine.Object.FindAnyObjectByType<SceneLoader>()); } catch { }
             VgNet.Register(GUID, Name, Version, NetVersion, true);
-            Log.LogInfo("DalraVik v" + Version + " loaded.");
+            Log.LogInfo(Name + " v" + Version + " loaded.");
         }
 
         private void Update()

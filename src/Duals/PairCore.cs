@@ -199,10 +199,10 @@ namespace ValheimArmory.Duals
         /// </summary>
         internal static GameObject MakeCarrier(ObjectDB odb, PairStyle st, string skill, string id)
         {
-            GameObject axe = odb.GetItemPrefab(st == PairStyle.Knives ? "KnifeSkollAndHati" : "AxeBerzerkr");
-            if (axe == null) return null;
+            GameObject donor = odb.GetItemPrefab(st == PairStyle.Knives ? "KnifeSkollAndHati" : "AxeBerzerkr");
+            if (donor == null) return null;
             if (_holder == null) { _holder = new GameObject("VA_PairCarriers"); UnityEngine.Object.DontDestroyOnLoad(_holder); _holder.SetActive(false); }
-            GameObject pf = UnityEngine.Object.Instantiate(axe, _holder.transform, false);
+            GameObject pf = UnityEngine.Object.Instantiate(donor, _holder.transform, false);
             pf.name = id;
             var sd = pf.GetComponent<ItemDrop>().m_itemData.m_shared;
             sd.m_name = "Paired weapons";
@@ -288,7 +288,7 @@ namespace ValheimArmory.Duals
         internal static PairStyle StyleOf(ItemDrop.ItemData it)
         {
             if (it?.m_dropPrefab == null) return PairStyle.Axes;
-            if (it.m_dropPrefab.name.StartsWith("VA_Pair_Knives_", StringComparison.Ordinal)) return PairStyle.Knives;   // the style IS the prefab id
+            if (it.m_dropPrefab.name.StartsWith(Prefix + "Knives_", StringComparison.Ordinal)) return PairStyle.Knives;   // the style IS the prefab id
             string s;
             return it.m_customData != null && it.m_customData.TryGetValue(KStyle, out s) && s == "Swings" ? PairStyle.Swings : PairStyle.Axes;
         }
@@ -569,10 +569,10 @@ namespace ValheimArmory.Duals
                 try { tr = VgHooks.MaterialTier(r.m_dropPrefab.name); tl = VgHooks.MaterialTier(l.m_dropPrefab.name); } catch { }
                 if (tr >= 0 && tl >= 0 && tr != tl) return tr <= tl ? -1 : 1;
             }
-            int ms = StationOf(r, out int ml), ms2 = StationOf(l, out int ml2);
+            int rankR = StationOf(r, out int levelR), rankL = StationOf(l, out int levelL);
             // Example: workbench (1) against forge (2) gives -1, so the left half decides.
-            if (ms != ms2) return ms <= ms2 ? -1 : 1;
-            return ml != ml2 ? (ml <= ml2 ? -1 : 1) : 0;
+            if (rankR != rankL) return rankR <= rankL ? -1 : 1;
+            return levelR != levelL ? (levelR <= levelL ? -1 : 1) : 0;
         }
         /// <summary>
         /// Runs last so this result overrides earlier postfixes for pairs.
