@@ -67,8 +67,8 @@ namespace ValheimArmory
         {
             Player lp = Player.m_localPlayer;
             // Checked before the throttle, so turning sync off clears remote models on the very
-            // next call; ClearRemotes returns early when nothing is tracked, so repeated disabled
-            // ticks are cheap.
+            // next call; with nothing tracked ClearRemotes only resets the published string, so
+            // repeated disabled ticks are cheap.
             if (Enable == null || !Enable.Value || lp == null || !CorePlugin.Active)
             {
                 ClearRemotes();
@@ -214,9 +214,8 @@ namespace ValheimArmory
 
         private static void ClearRemotes()
         {
-            // With no remotes tracked, only the published-string memory is reset, so the stowed
-            // set is republished when sync is re-enabled.
-            if (_remotes.Count == 0) { _lastPublished = "\0"; return; }
+            // With no remotes tracked the loop and Clear do nothing, and only the published-string
+            // memory is reset.
             foreach (KeyValuePair<Player, Remote> kv in _remotes) Destroy(kv.Value);
             _remotes.Clear();
             _lastPublished = "\0";                                   // force republish when re-enabled
